@@ -63,6 +63,19 @@ public static partial class BestiaryBreedingFix
         __result = false;
         return false;
     }
+
+    /// <summary>
+    /// With the setting on and the reference null, takes the creature's Tameable component: found, it
+    /// is stored and counted as repaired; none, breeding is skipped. Otherwise nothing changes.
+    /// </summary>
+    static bool Ensure(Procreation procreation, ref Tameable tameable)
+    {
+        if (!enabled.Value || tameable != null) return true;
+        tameable = procreation.GetComponent<Tameable>();
+        if (tameable != null) { RepairedReferences++; return true; }
+        SkippedUnavailableBreeding++;
+        return false;
+    }
 }
 
 // ElementalDragons 2.0.3 hardcodes ZSFX/AudioSource settings when its prefabs
