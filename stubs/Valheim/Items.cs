@@ -257,6 +257,15 @@ public class Piece : MonoBehaviour
 
     public long GetCreator() { return m_creator; }
     public void SetCreator(long uid) { m_creator = uid; }
+
+    /// <summary>Drops what the piece was built from where it stands, unless it was built with cheats.</summary>
+    public void DropResources()
+    {
+        ZNetView view = GetComponent<ZNetView>();
+        if (view != null && view.IsValid() && CheatUtils.IsCheated(view.GetZDO(), false)) return;
+        foreach (Requirement requirement in m_resources)
+            for (int i = 0; requirement.m_resItem != null && i < requirement.m_amount; i++) UnityEngine.Object.Instantiate(requirement.m_resItem, transform.position, Quaternion.identity);
+    }
 }
 
 public class PieceTable : MonoBehaviour
