@@ -84,6 +84,9 @@ public class WearNTear : MonoBehaviour
         if (m_health <= 0f) UnityEngine.Object.Destroy(gameObject);
     }
 
+    /// <summary>The game's wear update of a piece: rain takes one health a second from a wet one.</summary>
+    public void UpdateWear(float time) { if (IsWet()) m_health -= time; }
+
     /// <summary>A piece that wears in rain is wet while it has no roof.</summary>
     public bool IsWet() { return m_noRoofWear && !m_haveRoof; }
 }
