@@ -8,7 +8,8 @@ public static class Game
     {
         Plugins.Start(new string[0], new Dictionary<string, string>
         {
-            ["local.profile.compatibilityfix"] = "[Farming]\nFruit Regrowth Minutes = 30\n[Boss Combat]\nEnable Boss Tempo Phases = true\n"
+            ["local.profile.compatibilityfix"] = "[Farming]\nFruit Regrowth Minutes = 30\n[Boss Combat]\nEnable Boss Tempo Phases = true\n",
+            ["TastyChickenLegs.AutomaticFuel"] = "[Base Settings]\nStationToggleKey = Home\nMod ToggleKey = End\n"
         });
     }
 }
