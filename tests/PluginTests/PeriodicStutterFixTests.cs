@@ -115,12 +115,12 @@ public class PeriodicStutterFixTests
         FieldInfo faulted = AccessTools.Field(typeof(ZoneBlueprintDirectoryWatcher), "_watcherFaulted");
         ZoneBlueprintDirectoryWatcher.Reset();
         int skipped = PeriodicStutterFix.SkippedBlueprintPolls;
-        EngineLoop.Frames(2);
+        EngineLoop.Frames(2); // made while missing, then checked: Reset re-armed the schedule
         EngineLoop.Frames(10);
         Assert.Equal(skipped + 10, PeriodicStutterFix.SkippedBlueprintPolls);
-        EngineLoop.Frame(1f);
+        EngineLoop.Frame(1f); // a second later it is checked again
         faulted.SetValue(null, true);
-        EngineLoop.Frames(2);
+        EngineLoop.Frames(2); // reconnected while faulted, then checked once more after its Reset
         Assert.False((bool)faulted.GetValue(null));
         Assert.Equal(skipped + 10, PeriodicStutterFix.SkippedBlueprintPolls);
         EngineLoop.Frame();
