@@ -94,17 +94,46 @@ public static class Host
         return component;
     }
 
-    /// <summary>The game's start as a server: the world loads, the scene and the item database wake.</summary>
+    /// <summary>The game's start as a server: the world loads, the scene and the item database wake with some of the game's prefabs.</summary>
     public static void StartWorld()
     {
         ZNet.SetServer(true, new World("Example", 1L, FileHelpers.FileSource.Local));
         Wake<ZNet>("_ZNet");
         Wake<ZoneSystem>("_ZoneSystem");
-        Wake<ObjectDB>("_ObjectDB");
-        Wake<ZNetScene>("_NetScene");
+        GameObject wood = Prefab("Wood", typeof(ItemDrop)), cultivator = Prefab("Cultivator", typeof(ItemDrop), typeof(PieceTable));
+        GameObject dandelion = Harvest("Pickable_Dandelion", Prefab("Dandelion")), branch = Harvest("Pickable_Branch", wood);
+        PieceTable cultivatorPieces = cultivator.GetComponent<PieceTable>();
+        cultivatorPieces.m_pieces.AddRange(new[] { dandelion, branch });
+        cultivator.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = cultivatorPieces;
+        GameObject sapling = Prefab("sapling_dandelion", typeof(ZNetView), typeof(Piece), typeof(Plant)), boar = Prefab("Boar", typeof(Renderer));
+        sapling.GetComponent<Plant>().m_grownPrefabs = new[] { dandelion };
+        boar.GetComponent<Renderer>().sharedMaterials = new[] { new Material(new Shader("Custom/Creature")) };
+        Wake<ObjectDB>("_ObjectDB", db =>
+        {
+            db.m_items.AddRange(new[] { wood, cultivator });
+            for (int i = 0; i < 101; i++) db.m_recipes.Add(new Recipe { m_item = wood.GetComponent<ItemDrop>() });
+        });
+        Wake<ZNetScene>("_NetScene", s => s.m_prefabs.AddRange(new[] { Harvest("RaspberryBush", null), dandelion, branch, sapling, boar, Prefab("piece_workbench", typeof(Piece), typeof(CraftingStation)) }));
         Wake<Console>("Console");
         Wake<MessageHud>("MessageHud");
         EngineLoop.Frame();
+    }
+
+    /// <summary>A prefab: an inactive object with the components, which never wakes.</summary>
+    static GameObject Prefab(string name, params Type[] components)
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        foreach (Type type in components) go.AddComponent(type);
+        return go;
+    }
+
+    static GameObject Harvest(string name, GameObject item)
+    {
+        GameObject go = Prefab(name, typeof(ZNetView), typeof(Pickable));
+        go.GetComponent<Pickable>().m_itemPrefab = item;
+        go.GetComponent<Pickable>().m_respawnTimeMinutes = 240f;
+        return go;
     }
 
     /// <summary>The world is saved and the server shuts down.</summary>
