@@ -23,6 +23,7 @@ public class ItemDrop : MonoBehaviour
     {
         public string m_name = "";
         public float m_weight = 1f;
+        public float m_attackForce;
         public int m_variants;
         public Sprite[] m_icons = new Sprite[0];
         public PieceTable m_buildPieces;
