@@ -113,7 +113,7 @@ public static class Host
             db.m_items.AddRange(new[] { wood, cultivator });
             for (int i = 0; i < 101; i++) db.m_recipes.Add(new Recipe { m_item = wood.GetComponent<ItemDrop>() });
         });
-        Wake<ZNetScene>("_NetScene", s => s.m_prefabs.AddRange(new[] { Harvest("RaspberryBush", null), dandelion, branch, sapling, boar, Prefab("piece_workbench", typeof(Piece), typeof(CraftingStation)) }));
+        Wake<ZNetScene>("_NetScene", s => s.m_prefabs.AddRange(new[] { Harvest("RaspberryBush", null), dandelion, branch, sapling, boar, Prefab("piece_workbench", typeof(Piece)) }));
         Wake<Console>("Console");
         Wake<MessageHud>("MessageHud");
         EngineLoop.Frame();
