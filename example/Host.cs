@@ -101,10 +101,24 @@ public static class Host
         Wake<ZNet>("_ZNet");
         Wake<ZoneSystem>("_ZoneSystem");
         Wake<ObjectDB>("_ObjectDB");
-        Wake<ZNetScene>("_NetScene");
+        Wake<ZNetScene>("_NetScene", scene => scene.m_prefabs.Add(Portal()));
+        Wake<Minimap>("_Minimap");
         Wake<Console>("Console");
         Wake<MessageHud>("MessageHud");
         EngineLoop.Frame();
+    }
+
+    /// <summary>The game's wooden portal: its view, the portal and the trigger that the player walks into.</summary>
+    static GameObject Portal()
+    {
+        var portal = new GameObject("portal_wood");
+        portal.SetActive(false);
+        portal.AddComponent<ZNetView>();
+        portal.AddComponent<TeleportWorld>();
+        var trigger = new GameObject("TeleportTrigger");
+        trigger.transform.SetParent(portal.transform, false);
+        trigger.AddComponent<TeleportWorldTrigger>();
+        return portal;
     }
 
     /// <summary>The world is saved and the server shuts down.</summary>

@@ -182,6 +182,8 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), pressed = new HashSet<KeyCode>();
         public static bool GetKey(KeyCode key) { return held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return pressed.Contains(key); }
+        /// <summary>Settable here: the host moves the mouse.</summary>
+        public static Vector3 mousePosition { get; set; }
         /// <summary>Not a Unity member: the host holds a key down from this frame on.</summary>
         public static void Press(KeyCode key) { if (held.Add(key)) pressed.Add(key); }
         /// <summary>Not a Unity member: the host lets a key go.</summary>

@@ -64,6 +64,38 @@ public class Minimap : MonoBehaviour
     public bool m_open;
     private void Awake() { instance = this; }
     public static bool IsOpen() { return instance != null && instance.m_open; }
+
+    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player }
+    public class PinData { public string m_name; public PinType m_type; public Vector3 m_pos; public bool m_save, m_checked; }
+    public List<PinData> m_pins = new List<PinData>();
+
+    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked)
+    {
+        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked };
+        m_pins.Add(pin);
+        return pin;
+    }
+    public void RemovePin(PinData pin) { m_pins.Remove(pin); }
+    public PinData GetClosestPin(Vector3 pos, float radius)
+    {
+        PinData closest = null;
+        float best = radius;
+        foreach (PinData pin in m_pins)
+        {
+            float d = new Vector2(pin.m_pos.x - pos.x, pin.m_pos.z - pos.z).magnitude;
+            if (d < best) { best = d; closest = pin; }
+        }
+        return closest;
+    }
+    /// <summary>The open map shows the world from above, one screen unit a metre: (x, y) on screen is (x, 0, y).</summary>
+    public Vector3 ScreenToWorldPoint(Vector3 mousePos) { return new Vector3(mousePos.x, 0f, mousePos.y); }
+    private void Update() { if (m_open && Input.GetKeyDown(KeyCode.Mouse0)) OnMapLeftClick(); }
+    /// <summary>A click on the map crosses a pin out or in.</summary>
+    private void OnMapLeftClick()
+    {
+        PinData pin = GetClosestPin(ScreenToWorldPoint(Input.mousePosition), 5f);
+        if (pin != null) pin.m_checked = !pin.m_checked;
+    }
 }
 
 public class Menu : MonoBehaviour
