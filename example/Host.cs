@@ -113,7 +113,8 @@ public static class Host
             db.m_items.AddRange(new[] { wood, cultivator });
             for (int i = 0; i < 101; i++) db.m_recipes.Add(new Recipe { m_item = wood.GetComponent<ItemDrop>() });
         });
-        Wake<ZNetScene>("_NetScene", s => s.m_prefabs.AddRange(new[] { Harvest("RaspberryBush", null), dandelion, branch, sapling, boar, Prefab("piece_workbench", typeof(Piece)) }));
+        Wake<ZNetScene>("_NetScene", s => s.m_prefabs.AddRange(new[] { Harvest("RaspberryBush", null), dandelion, branch, sapling, boar, Prefab("piece_workbench", typeof(Piece)), Portal() }));
+        Wake<Minimap>("_Minimap");
         Wake<Console>("Console");
         Wake<MessageHud>("MessageHud");
         EngineLoop.Frame();
@@ -134,6 +135,16 @@ public static class Host
         go.GetComponent<Pickable>().m_itemPrefab = item;
         go.GetComponent<Pickable>().m_respawnTimeMinutes = 240f;
         return go;
+    }
+
+    /// <summary>The game's wooden portal: its view, the portal and the trigger that the player walks into.</summary>
+    static GameObject Portal()
+    {
+        GameObject portal = Prefab("portal_wood", typeof(ZNetView), typeof(TeleportWorld));
+        var trigger = new GameObject("TeleportTrigger");
+        trigger.transform.SetParent(portal.transform, false);
+        trigger.AddComponent<TeleportWorldTrigger>();
+        return portal;
     }
 
     /// <summary>The world is saved and the server shuts down.</summary>
