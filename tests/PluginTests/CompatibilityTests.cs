@@ -140,14 +140,15 @@ public class CompatibilityTests
     [Fact]
     public void UnsupportedCreatureShadersTakeBoarsAfterSceneAwake()
     {
-        var prefabs = Object.FindObjectsOfType<ZNetScene>()[0].m_prefabs;
+        ZNetScene scene = ZNetScene.instance;
         var material = new Material(new Shader("Custom/Creature", false));
         Host.Wake<ZNetScene>("_NetScene");
         EngineLoop.Frame();
         Assert.Contains("[Warning: Profile Compatibility Fix] Creature shader repair skipped: supported vanilla shader unavailable.", Plugins.Log);
         Assert.False(material.shader.isSupported);
-        Host.Wake<ZNetScene>("_NetScene", s => s.m_prefabs.AddRange(prefabs));
+        Host.Wake<ZNetScene>("_NetScene", s => s.m_prefabs.AddRange(scene.m_prefabs));
         EngineLoop.Frame();
         Assert.True(material.shader.isSupported);
+        ZNetScene.instance = scene;
     }
 }

@@ -27,7 +27,14 @@ namespace TargetPortal
             harmony.Patch(AccessTools.Method(typeof(Minimap), "OnMapLeftClick"), prefix: new HarmonyMethod(typeof(Map), "MapClick"));
         }
 
-        private static void StartFetching() { self.StartCoroutine(FetchPortals()); }
+        private static Coroutine fetching;
+
+        /// <summary>One fetch loop a world: a scene that wakes again restarts it.</summary>
+        private static void StartFetching()
+        {
+            if (fetching != null) self.StopCoroutine(fetching);
+            fetching = self.StartCoroutine(FetchPortals());
+        }
 
         /// <summary>Every 5 seconds while the world runs: the portals that can be picked, the pins renewed when they changed.</summary>
         private static IEnumerator FetchPortals()
