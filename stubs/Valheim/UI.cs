@@ -62,8 +62,17 @@ public class Minimap : MonoBehaviour
 {
     public static Minimap instance;
     public bool m_open;
+    private readonly bool[] m_explored = new bool[2048 * 2048];
     private void Awake() { instance = this; }
     public static bool IsOpen() { return instance != null && instance.m_open; }
+
+    /// <summary>Marks a pixel of the map explored; true when it was not before.</summary>
+    public bool Explore(int x, int y)
+    {
+        if (m_explored[x + y * 2048]) return false;
+        m_explored[x + y * 2048] = true;
+        return true;
+    }
 }
 
 public class Menu : MonoBehaviour
