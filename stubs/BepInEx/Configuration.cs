@@ -137,6 +137,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntryBase this[ConfigDefinition key] { get { return entries[key]; } }
         public bool ContainsKey(ConfigDefinition key) { return entries.ContainsKey(key); }
+        public bool Remove(ConfigDefinition key) { return entries.Remove(key); }
 
         /// <summary>Reads the file again; its values replace those of the bound settings.</summary>
         public void Reload()
