@@ -10,7 +10,6 @@ namespace UnityEngine
         public Vector3 linearVelocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
         public float mass { get; set; } = 1f;
         public void AddForce(Vector3 force, ForceMode mode)
         {
@@ -19,13 +18,11 @@ namespace UnityEngine
             else if (mode == ForceMode.Impulse) force = force / mass;
             linearVelocity += force;
         }
-        public void AddForce(Vector3 force) { AddForce(force, ForceMode.Force); }
     }
 
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public Rigidbody attachedRigidbody { get { return GetComponentInParent<Rigidbody>(); } }
     }
 
     public class AudioSource : Behaviour
@@ -38,13 +35,11 @@ namespace UnityEngine
         /// <summary>The host names a shader and says whether this machine's graphics support it.</summary>
         public Shader(string name, bool isSupported = true) { this.name = name; this.isSupported = isSupported; }
         public bool isSupported { get; private set; }
-        public static Shader Find(string name) { return Live.OfType<Shader>().FirstOrDefault(s => s.name == name); }
     }
 
     public class Material : Object
     {
         public Material(Shader shader) { this.shader = shader; name = shader == null ? "" : shader.name; }
-        public Material(Material source) { shader = source.shader; color = source.color; name = source.name; }
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
     }

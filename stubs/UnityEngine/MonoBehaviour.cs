@@ -75,9 +75,6 @@ namespace UnityEngine
         public void Invoke(string methodName, float time) { invokes.Add(new Invocation { Method = methodName, At = Time.time + time, Repeat = -1f }); }
         public void InvokeRepeating(string methodName, float time, float repeatRate) { invokes.Add(new Invocation { Method = methodName, At = Time.time + time, Repeat = repeatRate }); }
         public bool IsInvoking(string methodName) { return invokes.Any(i => i.Method == methodName); }
-        public bool IsInvoking() { return invokes.Count > 0; }
-        public void CancelInvoke() { invokes.Clear(); }
-        public void CancelInvoke(string methodName) { invokes.RemoveAll(i => i.Method == methodName); }
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -87,7 +84,6 @@ namespace UnityEngine
             return coroutine;
         }
         public void StopCoroutine(Coroutine routine) { coroutines.Remove(routine); }
-        public void StopAllCoroutines() { coroutines.Clear(); }
 
         /// <summary>Runs the invocations that are due and steps the coroutines once.</summary>
         internal void Tick()
@@ -166,13 +162,12 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
         public static float deltaTime { get; private set; }
-        public static float unscaledDeltaTime { get; private set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; private set; }
         internal static void Advance(float seconds)
         {
             frameCount++;
-            deltaTime = unscaledDeltaTime = seconds;
+            deltaTime = seconds;
             time += seconds; unscaledTime += seconds; realtimeSinceStartup += seconds;
         }
     }

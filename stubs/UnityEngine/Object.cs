@@ -29,7 +29,6 @@ namespace UnityEngine
         }
         Object Named { get { var c = this as Component; return c != null && !ReferenceEquals(c.gameObject, null) ? c.gameObject : this; } }
         public int GetInstanceID() { return id; }
-        public override string ToString() { return name + " (" + GetType().Name + ")"; }
 
         static bool Dead(Object o) { return ReferenceEquals(o, null) || o.destroyed; }
         public static bool operator ==(Object a, Object b) { bool da = Dead(a), db = Dead(b); return da || db ? da && db : ReferenceEquals(a, b); }
@@ -37,12 +36,9 @@ namespace UnityEngine
         public static implicit operator bool(Object o) { return !Dead(o); }
 
         public static void Destroy(Object obj) { if (!Dead(obj)) obj.Release(); }
-        public static void Destroy(Object obj, float delay) { Destroy(obj); }
-        public static void DestroyImmediate(Object obj) { Destroy(obj); }
         internal virtual void Release() { destroyed = true; Live.Remove(this); }
 
         public static T[] FindObjectsOfType<T>() where T : Object { return Live.OfType<T>().Where(InScene).ToArray(); }
-        public static T FindObjectOfType<T>() where T : Object { return FindObjectsOfType<T>().FirstOrDefault(); }
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
             T[] found = FindObjectsOfType<T>();
@@ -59,7 +55,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object { return Clone(original, parent, null, null); }
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object { return Clone(original, parent, null, null); }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { return Clone(original, null, position, rotation); }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object { return Clone(original, parent, position, rotation); }
 
         /// <summary>
         /// Copies a GameObject with its children and components (fields copied, references inside the
@@ -114,7 +109,6 @@ namespace UnityEngine
         bool activeSelf_ = true;
         public Transform transform { get; private set; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -124,7 +118,6 @@ namespace UnityEngine
             foreach (Type t in components) if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
         }
 
-        public GameObject gameObject { get { return this; } }
         public bool activeSelf { get { return activeSelf_; } }
         public bool activeInHierarchy { get { return activeSelf_ && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
 
@@ -216,8 +209,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform { get { return gameObject.transform; } }
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return gameObject.GetComponent(type); }
-        public T[] GetComponents<T>() { return gameObject.GetComponents<T>(); }
         public T GetComponentInParent<T>()
         {
             for (Transform t = transform; t != null; t = t.parent)
@@ -227,7 +218,6 @@ namespace UnityEngine
             }
             return default(T);
         }
-        public T GetComponentInChildren<T>(bool includeInactive = false) { return gameObject.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return gameObject.GetComponentsInChildren<T>(includeInactive); }
         /// <summary>Fixes the state of a fresh copy that must not be shared with its original.</summary>
         internal virtual void CopiedFrom(Component original) { }
@@ -238,18 +228,14 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal List<Transform> children = new List<Transform>();
         Transform parent_;
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
-        public Vector3 localScale { get; set; } = Vector3.one;
         public Vector3 forward { get { return rotation * Vector3.forward; } }
-        public Vector3 right { get { return rotation * Vector3.right; } }
         public Transform parent { get { return parent_; } set { SetParent(value); } }
-        public Transform root { get { return parent_ == null ? this : parent_.root; } }
-        public int childCount { get { return children.Count; } }
         public Transform GetChild(int index) { return children[index]; }
         public void SetParent(Transform parent) { SetParent(parent, true); }
         public void SetParent(Transform parent, bool worldPositionStays)
@@ -258,7 +244,6 @@ namespace UnityEngine
             parent_ = parent;
             if (parent != null) parent.children.Add(this);
         }
-        public IEnumerator GetEnumerator() { return children.ToList().GetEnumerator(); }
         internal override void CopiedFrom(Component original) { children = new List<Transform>(); parent_ = null; }
     }
 

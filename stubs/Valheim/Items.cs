@@ -82,7 +82,6 @@ public class Inventory
     public List<ItemDrop.ItemData> GetAllItems() { return m_inventory; }
     public bool ContainsItem(ItemDrop.ItemData item) { return m_inventory.Contains(item); }
     public int CountItems(string name) { return m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack); }
-    public float GetTotalWeight() { return m_totalWeight; }
     public void UpdateTotalWeight() { m_totalWeight = m_inventory.Sum(i => i.GetWeight()); }
 
     /// <summary>Puts the item in the first free cell; false when the inventory is full.</summary>
@@ -294,7 +293,7 @@ public class DropTable
     public struct DropData
     {
         public GameObject m_item;
-        public int m_stackMin, m_stackMax;
+        public int m_stackMin;
     }
 
     public List<DropData> m_drops = new List<DropData>();

@@ -173,10 +173,8 @@ public class ZRpc
     private readonly ISocket m_socket;
     private readonly Dictionary<int, Action<ZRpc, ZPackage>> m_functions = new Dictionary<int, Action<ZRpc, ZPackage>>();
     public ZRpc(ISocket socket) { m_socket = socket; }
-    public ISocket GetSocket() { return m_socket; }
     public bool IsConnected() { return m_socket.IsConnected(); }
 
-    public void Register(string name, Action<ZRpc> f) { m_functions[name.GetStableHashCode()] = (rpc, pkg) => f(rpc); }
     public void Register<T>(string name, Action<ZRpc, T> f) { m_functions[name.GetStableHashCode()] = (rpc, pkg) => f(rpc, (T)Read(pkg, typeof(T))); }
     public void Register<T, U>(string name, Action<ZRpc, T, U> f) { m_functions[name.GetStableHashCode()] = (rpc, pkg) => f(rpc, (T)Read(pkg, typeof(T)), (U)Read(pkg, typeof(U))); }
 
@@ -247,7 +245,6 @@ public class ZPackage
     public int Size() { return (int)m_stream.Length; }
     public byte[] GetArray() { return m_stream.ToArray(); }
     public void SetPos(int pos) { m_stream.Position = pos; }
-    public int GetPos() { return (int)m_stream.Position; }
 }
 
 public struct ZDOID : IEquatable<ZDOID>
@@ -338,7 +335,6 @@ public class ZDOMan
     }
 
     public ZDO GetZDO(ZDOID id) { ZDO zdo; return m_objectsByID.TryGetValue(id, out zdo) ? zdo : null; }
-    public void DestroyZDO(ZDO zdo) { m_objectsByID.Remove(zdo.m_uid); }
 
     /// <summary>The portal ZDOs, by the zone they stand in.</summary>
     public Dictionary<Vector2i, List<ZDO>> GetPortals()
