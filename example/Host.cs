@@ -121,7 +121,7 @@ public static class Host
     }
 
     /// <summary>A prefab: an inactive object with the components, which never wakes.</summary>
-    static GameObject Prefab(string name, params Type[] components)
+    public static GameObject Prefab(string name, params Type[] components)
     {
         var go = new GameObject(name);
         go.SetActive(false);

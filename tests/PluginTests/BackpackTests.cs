@@ -7,15 +7,7 @@ public class BackpackTests
 {
     public BackpackTests() { Game.Start(); }
 
-    static GameObject Prefab(string name)
-    {
-        var prefab = new GameObject(name);
-        prefab.SetActive(false);
-        prefab.AddComponent<ItemDrop>();
-        return prefab;
-    }
-
-    static readonly GameObject explorer = Prefab("bp_explorer"), stone = Prefab("Stone");
+    static readonly GameObject explorer = Host.Prefab("bp_explorer", typeof(ItemDrop)), stone = Host.Prefab("Stone", typeof(ItemDrop));
 
     /// <summary>An explorer bag of that quality saved at w x h with stones in the given cells.</summary>
     static ItemContainer Bag(int quality, int w, int h, params int[] cells)

@@ -10,12 +10,7 @@ public class CompatibilityTests
 {
     public CompatibilityTests() { Game.Start(); }
 
-    static T Idle<T>(string name) where T : Component
-    {
-        var go = new GameObject(name);
-        go.SetActive(false);
-        return go.AddComponent<T>();
-    }
+    static T Idle<T>(string name) where T : Component { return Host.Prefab(name, typeof(T)).GetComponent<T>(); }
 
     [Fact]
     public void HarvestsAndPlantsTakeTheConfiguredMinutes()

@@ -14,10 +14,9 @@ public class ContainerTests
 
     static GameObject Extension(string piece, CraftingStation station)
     {
-        var go = new GameObject("extension");
-        go.SetActive(false);
-        go.AddComponent<StationExtension>().m_craftingStation = station;
-        go.AddComponent<Piece>().m_name = piece;
+        GameObject go = Host.Prefab("extension", typeof(StationExtension), typeof(Piece));
+        go.GetComponent<StationExtension>().m_craftingStation = station;
+        go.GetComponent<Piece>().m_name = piece;
         return go;
     }
 
@@ -29,15 +28,12 @@ public class ContainerTests
         ConfigEntry<float> slots = Plugins.Setting<float>("sighsorry.InventorySlots", "1 - General", "Area Quick Stack Range");
         ConfigEntry<float> crafty = Plugins.Setting<float>("Azumatt.AzuCraftyBoxes", "2 - CraftyBoxes", "Container Range");
         Assert.Equal(new[] { 72f, 72f, 200f, 100f }, new[] { slots.Value, crafty.Value, Max(slots), Max(crafty) });
-        var workbench = new GameObject("piece_workbench");
-        workbench.SetActive(false);
-        CraftingStation station = workbench.AddComponent<CraftingStation>();
+        GameObject workbench = Host.Prefab("piece_workbench", typeof(CraftingStation));
+        CraftingStation station = workbench.GetComponent<CraftingStation>();
         station.m_name = "$piece_workbench";
         CraftingStation forge = new GameObject("forge").AddComponent<CraftingStation>();
         forge.m_name = "$piece_forge";
-        ZNetScene scene = ZNetScene.instance;
-        Host.Wake<ZNetScene>("_NetScene", s => s.m_prefabs.AddRange(new[] { workbench, Extension("$tanningrack", station), Extension("$tanningrack", station), Extension("$adze", station), Extension("$bellows", forge) }));
-        ZNetScene.instance = scene;
+        Plugins.WakeScene(workbench, Extension("$tanningrack", station), Extension("$tanningrack", station), Extension("$adze", station), Extension("$bellows", forge));
         Assert.Equal(new[] { 56f, 56f }, new[] { slots.Value, crafty.Value });
     }
 

@@ -42,9 +42,7 @@ public class CreatureTests
         multiplier.Value = 1f;
         Assert.Equal(new[] { 0.75f, 1f, 1f, 0.5f, 1f }, Volumes());
         multiplier.Value = 0.5f;
-        ZNetScene scene = ZNetScene.instance;
-        Host.Wake<ZNetScene>("_NetScene");
-        ZNetScene.instance = scene;
+        Plugins.WakeScene();
         Assert.Equal(new[] { 0.375f, 0.5f, 1f, 0.25f, 0.5f }, Volumes());
     }
 

@@ -32,13 +32,15 @@ public static class Plugins
     /// <summary>A creature or player with a network view, awake in the world.</summary>
     public static T Creature<T>(string name, Action<T> fill = null) where T : Character
     {
-        var go = new GameObject(name);
-        go.SetActive(false);
-        go.AddComponent<ZNetView>();
-        T character = go.AddComponent<T>();
-        if (fill != null) fill(character);
-        go.SetActive(true);
-        return character;
+        return Host.Wake<T>(name, c => { c.gameObject.AddComponent<ZNetView>(); if (fill != null) fill(c); });
+    }
+
+    /// <summary>Another scene wakes with the prefabs (its Awake hooks run); the example's stays the scene.</summary>
+    public static void WakeScene(params GameObject[] prefabs)
+    {
+        ZNetScene scene = ZNetScene.instance;
+        Host.Wake<ZNetScene>("_NetScene", s => s.m_prefabs.AddRange(prefabs));
+        ZNetScene.instance = scene;
     }
 
     public static ConfigEntry<T> Setting<T>(string guid, string section, string key)
