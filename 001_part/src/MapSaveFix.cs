@@ -9,6 +9,7 @@ using ServerSideMapReborn;
 public class MapSaveFix : BaseUnityPlugin
 {
     static BepInEx.Logging.ManualLogSource log;
+    static bool loadFailed;
     void Awake()
     {
         log = Logger;
@@ -28,6 +29,7 @@ public class MapSaveFix : BaseUnityPlugin
     }
     static bool Load()
     {
+        loadFailed=false;
         try
         {
             string path=SavePath(); byte[] b=File.Exists(path)?File.ReadAllBytes(path):null;
@@ -35,11 +37,12 @@ public class MapSaveFix : BaseUnityPlugin
             else ExplorationDatabase.SetMapData(new ZPackage(b));
             log.LogInfo("Exploration sidecar loaded: " + path);
         }
-        catch(Exception e){ log.LogError(e); ExplorationDatabase.SetMapData(ExplorationDatabase.Default()); }
+        catch(Exception e){ log.LogError(e); loadFailed=true; ExplorationDatabase.SetMapData(ExplorationDatabase.Default()); }
         return false;
     }
     static bool Save()
     {
+        if(loadFailed){ log.LogError("Exploration save skipped: the sidecar could not be loaded at world load and is kept as it is"); return false; }
         try { byte[] b=ExplorationDatabase.GetMapData().GetArray(); if(b.Length>0) AtomicFile.Write(SavePath(), b); }
         catch(Exception e){ log.LogError("Exploration save failed (world save retained): " + e); }
         return false;

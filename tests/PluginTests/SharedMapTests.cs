@@ -44,6 +44,14 @@ public class SharedMapTests
         File.WriteAllBytes(cloud, new byte[0]);
         load.Invoke(ZNet.instance, null);
         Assert.Equal(empty, Map());
+        File.WriteAllBytes(cloud, new byte[] { 1, 2, 3 }); // damaged: loads as empty, and the save keeps the file
+        load.Invoke(ZNet.instance, null);
+        Assert.Equal(empty, Map());
+        ExplorationDatabase.Explore(5, 7);
+        ZNet.instance.SaveWorld(true);
+        Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(cloud));
+        File.Delete(cloud);
+        load.Invoke(ZNet.instance, null);
         Assert.False(File.Exists(Path.Combine(SaveSystem.GetWorldsSaveRootPath(FileHelpers.FileSource.Cloud), "Shared.mod.serversidemap.explored")));
         Play(true);
     }
