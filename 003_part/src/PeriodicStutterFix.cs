@@ -29,6 +29,7 @@ public class PeriodicStutterFix:BaseUnityPlugin{
  static FieldInfo blueprintWatcher,blueprintFault;
  static float nextBlueprintEnsure;
  static volatile bool dataForgePresent;
+ static bool monitorFailed;
  static ConfigEntry<bool> skipIdleSummonScans,skipZeroRainWork,quietRecipeMisses,skipUnusedFoodEnumeration;
  static ConfigEntry<bool> guardKinematicFloaters;
  static ConfigEntry<KeyboardShortcut> unsummonKey;
@@ -83,7 +84,7 @@ public class PeriodicStutterFix:BaseUnityPlugin{
   InstallFuelSearchOptimization();
   ProfileNetworkRepairs.Install(this,harmony);
   try{watcher=new FileSystemWatcher(Paths.PluginPath,"DataForge.dll");watcher.IncludeSubdirectories=true;watcher.Created+=Changed;watcher.Changed+=Changed;watcher.Deleted+=Changed;watcher.Renamed+=Renamed;watcher.EnableRaisingEvents=true;}
-  catch(Exception e){cacheEnabled.Value=false;Logger.LogWarning("DataForge cache disabled because file monitoring failed: "+e.Message);}
+  catch(Exception e){monitorFailed=true;Logger.LogWarning("DataForge cache disabled because file monitoring failed: "+e.Message);}
   PluginInfo info;
   if(BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("Ygg.BetterRiding",out info)){
    if(info.Metadata.Version==new Version(1,0,3)){
@@ -317,12 +318,12 @@ public class PeriodicStutterFix:BaseUnityPlugin{
  static void Changed(object s,FileSystemEventArgs e){dataForgePresent=true;Clear();}
  static void Renamed(object s,RenamedEventArgs e){dataForgePresent=true;Clear();}
  static bool Before(System.Reflection.AssemblyName assemblyName,string directory,ref Assembly assembly,ref bool __result){
-  if(!cacheEnabled.Value||assemblyName.Name!="DataForge")return true;
+  if(!cacheEnabled.Value||monitorFailed||assemblyName.Name!="DataForge")return true;
   lock(gate)if(missing.Contains(assemblyName.FullName+"|"+directory)){assembly=null;__result=false;return false;}
   return true;
  }
  static void After(System.Reflection.AssemblyName assemblyName,string directory,bool __result){
-  if(cacheEnabled.Value&&assemblyName.Name=="DataForge"&&!__result)lock(gate)missing.Add(assemblyName.FullName+"|"+directory);
+  if(cacheEnabled.Value&&!monitorFailed&&assemblyName.Name=="DataForge"&&!__result)lock(gate)missing.Add(assemblyName.FullName+"|"+directory);
  }
  static IEnumerable<CodeInstruction> OptimizeCharacterLookup(IEnumerable<CodeInstruction> instructions){
   List<CodeInstruction> code=new List<CodeInstruction>(instructions);
