@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Reflection.Emit;
+using System.Text.RegularExpressions;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using UnityEngine;
@@ -108,11 +109,10 @@ public class KeybindCompat : BaseUnityPlugin
         var third = KeyLabel("7 - Mount Attacks", "Third Attack Key", "N");
         body = body
             .Replace("Shift + B", "Shift + Q")
-            .Replace("<color=#7CFC00>F</color>", "<color=#7CFC00>" + flight + "</color>")
-            .Replace("<color=#7CFC00>Z</color>", "<color=#7CFC00>" + aim + "</color>")
-            .Replace("<color=#7CFC00>X</color>", "<color=#7CFC00>" + aimMode + "</color>")
             .Replace("V - Third Attack", third + " - Third Attack")
             .Replace("Middle Click - Secondary Attack", "Your Valheim Secondary Attack key - Secondary Attack");
+        // One pass over the three labels, so that a configured key is not replaced again as another's label.
+        body = Regex.Replace(body, "<color=#7CFC00>([FZX])</color>", m => "<color=#7CFC00>" + (m.Groups[1].Value == "F" ? flight : m.Groups[1].Value == "Z" ? aim : aimMode) + "</color>");
     }
 
     void OnDestroy()
