@@ -1,12 +1,10 @@
 using BepInEx;
 using HarmonyLib;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
-using UnityEngine;
 
 public partial class ProfileCompatibilityFix : BaseUnityPlugin
 {

@@ -1,6 +1,4 @@
 using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
 using System;
 using System.Linq;
 using System.Reflection;

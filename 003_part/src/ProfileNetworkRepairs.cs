@@ -6,9 +6,6 @@ using HarmonyLib;
 using UnityEngine;
 using System.Collections.Generic;
 using System.Linq;
-using System.Linq.Expressions;
-using System.Collections;
-using System.Security.Cryptography;
 using System.Reflection.Emit;
 using BepInEx.Configuration;
 
