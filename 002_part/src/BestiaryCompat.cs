@@ -35,7 +35,7 @@ public static partial class BestiaryBreedingFix
             "Bestiary 1.2.5 fox/gray wolf: refresh a missing Tameable reference; skip breeding only while no Tameable component exists. Preserve taming settings, spawn rates, offspring and pregnancy data.");
         PluginInfo info;
         if (!Chainloader.PluginInfos.TryGetValue("radamanto.Bestiary", out info) ||
-            (Version)info.Metadata.Version != new Version(1, 2, 5)) return;
+            info.Metadata.Version != new Version(1, 2, 5)) return;
         // VeryHigh priority runs these prefixes ahead of ordinary-priority prefixes on the same
         // methods, so the reference is handled before they see it.
         harmony.Patch(AccessTools.Method(typeof(Procreation), "Procreate"),
@@ -110,7 +110,7 @@ public static class DragonAudioVolume
                 new AcceptableValueRange<float>(0F, 1F)));
         PluginInfo info;
         if (!Chainloader.PluginInfos.TryGetValue("Ygg.ElementalDragons", out info) ||
-            (Version)info.Metadata.Version != new Version(2, 0, 3)) return;
+            info.Metadata.Version != new Version(2, 0, 3)) return;
         log = BepInEx.Logging.Logger.CreateLogSource("Elemental Dragons Volume");
         try
         {

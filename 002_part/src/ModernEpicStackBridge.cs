@@ -39,9 +39,9 @@ public static class ModernEpicStackBridge
         // leaving every static field null.
         if (!Chainloader.PluginInfos.TryGetValue("randyknapp.mods.epicloot", out loot) ||
             !Chainloader.PluginInfos.TryGetValue("sighsorry.InventorySlots", out slots) ||
-            (Version)slots.Metadata.Version != new Version(1, 6, 25) ||
-            ((Version)loot.Metadata.Version != new Version(0, 15, 4) &&
-             (Version)loot.Metadata.Version != new Version(0, 15, 5))) return;
+            slots.Metadata.Version != new Version(1, 6, 25) ||
+            (loot.Metadata.Version != new Version(0, 15, 4) &&
+             loot.Metadata.Version != new Version(0, 15, 5))) return;
 
         try
         {

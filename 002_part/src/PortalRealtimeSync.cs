@@ -38,7 +38,7 @@ public static class PortalRealtimeSync
         PluginInfo info;
         if (!Enabled.Value || !Chainloader.PluginInfos.TryGetValue("org.bepinex.plugins.targetportal", out info)) return;
         log = BepInEx.Logging.Logger.CreateLogSource("4P Portal Sync");
-        if ((Version)info.Metadata.Version != new Version(1, 2, 7))
+        if (info.Metadata.Version != new Version(1, 2, 7))
         { log.LogWarning("Realtime portal repair skipped: TargetPortal version has not been audited."); return; }
         try
         {
@@ -76,7 +76,7 @@ public static class PortalRealtimeSync
                 if (z != null && (!filter || vanilla.Contains(z.GetPrefab()))) all.Add(z);
         bool server = ZNet.instance.IsServer();
         // Only the server passes Announce, so clients track changes but never force-send.
-        bool changed = tracker.Update(all, server ? (Action<ZDOID>)Announce : null);
+        bool changed = tracker.Update(all, server ? Announce : null);
         HashSet<ZDO> old = (HashSet<ZDO>)knownField.GetValue(null);
         HashSet<ZDO> now = new HashSet<ZDO>(all);
         // A difference in set membership also counts as a change even when the tracker reported

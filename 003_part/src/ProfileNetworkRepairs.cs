@@ -49,7 +49,7 @@ public static class ProfileNetworkRepairs
 
         PluginInfo map;
         if (BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("local.valheim.serversidemapreborn", out map)
-            && (Version)map.Metadata.Version == new Version(0, 1, 1))
+            && map.Metadata.Version == new Version(0, 1, 1))
         {
             try
             {
@@ -79,7 +79,7 @@ public static class ProfileNetworkRepairs
     private static void PatchConfigWriter(Harmony h, string guid, Version version, string name)
     {
         PluginInfo info;
-        if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(guid, out info) || (Version)info.Metadata.Version != version) return;
+        if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(guid, out info) || info.Metadata.Version != version) return;
         try
         {
             MethodInfo target = AccessTools.Method(info.Instance.GetType(), name, new[] { typeof(bool) });
