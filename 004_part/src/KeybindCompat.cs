@@ -77,13 +77,13 @@ public class KeybindCompat : BaseUnityPlugin
         int count = 0, at = -1;
         for (int i = 0; i < code.Count; i++)
         {
-            if (!code[i].LoadsConstant(98) || i + 2 >= code.Count) continue;
+            if (!code[i].LoadsConstant(KeyCode.B) || i + 2 >= code.Count) continue;
             if (code[i + 2].operand is MethodInfo callee &&
                 callee.DeclaringType == typeof(ZInput) && callee.Name == "GetKeyDown") { count++; at = i; }
         }
         if (count != 1) throw new InvalidOperationException("Expected exactly one hardcoded B recall input; found " + count);
         code[at].opcode = OpCodes.Ldc_I4;
-        code[at].operand = 113; // KeyCode.Q; GetKeyDown/ZInput remain vanilla
+        code[at].operand = (int)KeyCode.Q; // GetKeyDown/ZInput remain vanilla
         return code;
     }
 
