@@ -16,7 +16,7 @@ public partial class ProfileCompatibilityFix : BaseUnityPlugin
     public static bool DragonFilterApplied { get; private set; }
     public static int PreventedDarkSummons { get; private set; }
 
-    private void InstallMapAndStack()
+    private void InstallDragonMapFilter()
     {
         PluginInfo betterMap;
         if (Chainloader.PluginInfos.TryGetValue("xtav1m.BetterMap", out betterMap))
