@@ -20,7 +20,7 @@ using UnityEngine;
 // Bestiary 1.2.5 fox/gray wolf can leave Procreation.m_tameable null while allowing
 // breeding prerequisites. Repair only that null Tameable reference; do not alter
 // wild canid tameability or spawn rates.
-public static partial class BestiaryBreedingFix
+public static class BestiaryBreedingFix
 {
     private static ConfigEntry<bool> enabled;
     public static int RepairedReferences { get; private set; }
