@@ -42,16 +42,16 @@ public static class PortalRealtimeSync
         { log.LogWarning("Realtime portal repair skipped: TargetPortal version has not been audited."); return; }
         try
         {
-            Type map = info.Instance.GetType();
-            Type maps = map.Assembly.GetType("TargetPortal.Map", true);
-            knownField = AccessTools.Field(map, "knownPortals");
-            vanillaField = AccessTools.Field(map, "vanillaPortalPrefabs");
-            vanillaOnly = (ConfigEntryBase)AccessTools.Field(map, "limitToVanillaPortals").GetValue(null);
-            teleportingField = AccessTools.Field(maps, "Teleporting");
-            addPins = (Action)Delegate.CreateDelegate(typeof(Action), AccessTools.Method(maps, "AddPortalPins", Type.EmptyTypes));
+            Type targetPortal = info.Instance.GetType();
+            Type map = targetPortal.Assembly.GetType("TargetPortal.Map", true);
+            knownField = AccessTools.Field(targetPortal, "knownPortals");
+            vanillaField = AccessTools.Field(targetPortal, "vanillaPortalPrefabs");
+            vanillaOnly = (ConfigEntryBase)AccessTools.Field(targetPortal, "limitToVanillaPortals").GetValue(null);
+            teleportingField = AccessTools.Field(map, "Teleporting");
+            addPins = (Action)Delegate.CreateDelegate(typeof(Action), AccessTools.Method(map, "AddPortalPins", Type.EmptyTypes));
             // Any layout mismatch or failed lookup throws into the catch, so no patch is applied.
             if (knownField.FieldType != typeof(HashSet<ZDO>) || vanillaField == null || teleportingField.FieldType != typeof(bool)) throw new InvalidOperationException("TargetPortal layout changed");
-            MethodInfo fetch = AccessTools.Method(map, "FetchPortals", Type.EmptyTypes);
+            MethodInfo fetch = AccessTools.Method(targetPortal, "FetchPortals", Type.EmptyTypes);
             if (fetch == null || fetch.ReturnType != typeof(IEnumerator)) throw new MissingMethodException("FetchPortals");
             harmony.Patch(fetch, prefix: new HarmonyMethod(typeof(PortalRealtimeSync), "ReplaceFetch"));
             Installed = true;

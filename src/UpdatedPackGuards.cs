@@ -39,21 +39,21 @@ public static class UpdatedPackGuards
         h.Patch(AccessTools.Method(typeof(ArcheryTarget), "Start"), prefix: new HarmonyMethod(typeof(UpdatedPackGuards), "ValidTarget"));
 
         // Only this exact version is patched; any other version of the add-on is left untouched.
-        if (Chainloader.PluginInfos.TryGetValue("xtav1m.BetterMap", out PluginInfo bm) && bm.Metadata.Version == new Version(1, 1, 0))
+        if (Chainloader.PluginInfos.TryGetValue("xtav1m.BetterMap", out PluginInfo betterMap) && betterMap.Metadata.Version == new Version(1, 1, 0))
         {
-            Assembly asm = bm.Instance.GetType().Assembly;
+            Assembly asm = betterMap.Instance.GetType().Assembly;
             // A static field, so it is read with a null instance; RevealTraders dereferences it
             // without a null check.
-            revealTraders = (ConfigEntry<bool>)AccessTools.Field(bm.Instance.GetType(), "revealTraders").GetValue(null);
+            revealTraders = (ConfigEntry<bool>)AccessTools.Field(betterMap.Instance.GetType(), "revealTraders").GetValue(null);
             oldReveal = AccessTools.Method(asm.GetType("BetterMap.Scripts.Pins.NamedPins", true), "RevealTraders");
             h.Patch(AccessTools.Method(asm.GetType("BetterMap.Scripts.Pins.NamedPinPatches", true), "ZoneSystem_GetLocationIcons_Postfix"),
                 transpiler: new HarmonyMethod(typeof(UpdatedPackGuards), "ReplaceTraderLookup"));
         }
-        if (Chainloader.PluginInfos.TryGetValue("sighsorry.UsefulRunestones", out PluginInfo ru) && ru.Metadata.Version == new Version(1, 0, 3))
+        if (Chainloader.PluginInfos.TryGetValue("sighsorry.UsefulRunestones", out PluginInfo runestones) && runestones.Metadata.Version == new Version(1, 0, 3))
         {
-            Type rt = ru.Instance.GetType().Assembly.GetType("UsefulRunestones.UsefulRunestonesRuntime", true);
-            oldLocationName = AccessTools.Method(rt, "GetZoneLocationPrefabName");
-            h.Patch(AccessTools.Method(rt, "GetRunestoneGlobalPinConfiguredDefaultName", new Type[] { typeof(string) }),
+            Type runtime = runestones.Instance.GetType().Assembly.GetType("UsefulRunestones.UsefulRunestonesRuntime", true);
+            oldLocationName = AccessTools.Method(runtime, "GetZoneLocationPrefabName");
+            h.Patch(AccessTools.Method(runtime, "GetRunestoneGlobalPinConfiguredDefaultName", new Type[] { typeof(string) }),
                 transpiler: new HarmonyMethod(typeof(UpdatedPackGuards), "ReplaceRunestoneLookup"));
         }
     }
