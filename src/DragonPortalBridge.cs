@@ -40,16 +40,16 @@ public static class DragonPortalBridge
             "If forward-only placement fails for an allied Dragon_ prefab during portal travel, retry all directions using the same terrain, water, clearance, spacing and server radius checks. Never force placement inside obstacles.");
 
         if (!enabled.Value ||
-            !Chainloader.PluginInfos.TryGetValue("odinplus.TeleportCreatures", out var animal) ||
-            !Chainloader.PluginInfos.TryGetValue("org.bepinex.plugins.targetportal", out var map)) return;
-        if ((animal.Metadata.Version != new Version(0, 3, 7) && animal.Metadata.Version != new Version(0, 4, 0)) ||
-            map.Metadata.Version != new Version(1, 2, 7)) return;
+            !Chainloader.PluginInfos.TryGetValue("odinplus.TeleportCreatures", out var teleportCreatures) ||
+            !Chainloader.PluginInfos.TryGetValue("org.bepinex.plugins.targetportal", out var targetPortal)) return;
+        if ((teleportCreatures.Metadata.Version != new Version(0, 3, 7) && teleportCreatures.Metadata.Version != new Version(0, 4, 0)) ||
+            targetPortal.Metadata.Version != new Version(1, 2, 7)) return;
         try
         {
-            var state = animal.Instance.GetType().Assembly.GetType("TeleportCreatures.PortalTransitionState", true);
-            var portal = map.Instance.GetType().Assembly.GetType("TargetPortal.Map", true);
+            var state = teleportCreatures.Instance.GetType().Assembly.GetType("TeleportCreatures.PortalTransitionState", true);
+            var map = targetPortal.Instance.GetType().Assembly.GetType("TargetPortal.Map", true);
             source = AccessTools.Field(state, "_sourcePortal");
-            teleporting = AccessTools.Field(portal, "Teleporting");
+            teleporting = AccessTools.Field(map, "Teleporting");
             // Binds a delegate over the static observer; CreateDelegate throws on a signature
             // mismatch, and the catch below then skips the bridge.
             observe = (Action<TeleportWorld, Player>)Delegate.CreateDelegate(
@@ -57,12 +57,12 @@ public static class DragonPortalBridge
                 AccessTools.Method(state, "ObservePortalEntry"));
             if (source.FieldType != typeof(TeleportWorld) || teleporting.FieldType != typeof(bool))
                 throw new InvalidOperationException("Portal bridge layout changed");
-            harmony.Patch(AccessTools.Method(portal, "HandlePortalClick"),
+            harmony.Patch(AccessTools.Method(map, "HandlePortalClick"),
                 new HarmonyMethod(typeof(DragonPortalBridge), nameof(RefreshSelection)) { priority = Priority.VeryHigh });
             harmony.Patch(AccessTools.Method(typeof(TeleportWorldTrigger), "OnTriggerEnter"),
                 new HarmonyMethod(typeof(DragonPortalBridge), nameof(ObserveTrigger)) { priority = Priority.VeryHigh });
 
-            var transport = animal.Instance.GetType().Assembly.GetType("TeleportCreatures.AllyTransport", true);
+            var transport = teleportCreatures.Instance.GetType().Assembly.GetType("TeleportCreatures.AllyTransport", true);
             placementMethod = AccessTools.Method(transport, "TryFindSafePlacement");
             // The candidate type is read from the placement method's second parameter, which
             // supplies the prefab name and enemy flag.
@@ -72,7 +72,7 @@ public static class DragonPortalBridge
             harmony.Patch(placementMethod, postfix: new HarmonyMethod(typeof(DragonPortalBridge), nameof(RetryPlacement)));
             harmony.Patch(AccessTools.Method(transport, "CreateCandidate"), postfix: new HarmonyMethod(typeof(DragonPortalBridge), nameof(AllDirections)));
             // The lift and local-water patches are applied only for 0.4.0.
-            if (animal.Metadata.Version == new Version(0, 4, 0))
+            if (teleportCreatures.Metadata.Version == new Version(0, 4, 0))
             {
                 var shape = transport.Assembly.GetType("TeleportCreatures.CreatureClearanceShape", true);
                 harmony.Patch(AccessTools.Method(shape, "RootYForFloor"), postfix: new HarmonyMethod(typeof(DragonPortalBridge), nameof(LiftRetry)));
